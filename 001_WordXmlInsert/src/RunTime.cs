@@ -83,7 +83,7 @@ namespace WordXmlInsert
                 {
                     // Each token has the form "xmlns:prefix=uri"; the "xmlns:" part is removed to
                     // get the prefix.
-                    string[] contextdef = xpathContext.Split(" \t".ToCharArray());
+                    string[] contextdef = xpathContext.Split(" \t".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
                     foreach (string se in contextdef)
                     {
                         string[] def = se.Split("=".ToCharArray());

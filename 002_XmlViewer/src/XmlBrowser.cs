@@ -475,7 +475,7 @@ namespace XmlViewer {
 		/// <summary>
 		/// Builds the path by prepending one step per tree level until it reaches a node with no
 		/// parent or no Tag. Tree roots are query results, so the path starts there, not at the
-		/// document root. A variable replaces the position: "/list/item[${v}]" instead of
+		/// document root. A variable replaces the position: "/list/item[$v]" instead of
 		/// "/list/item[2]".
 		/// </summary>
 		private	string ComputeXPathForNode(TreeNode node, StringBuilder str) {
@@ -489,7 +489,7 @@ namespace XmlViewer {
 				case XPathNodeType.Element:
 					nodename = node.Text;
 					if(dat.Variable != null)
-						nodename += "[${" + dat.Variable + "}]";
+						nodename += "[$" + dat.Variable + "]";
 					else
 						if(dat.IsMultiple)
 						nodename += "[" + dat.Index + "]";
@@ -738,7 +738,7 @@ namespace XmlViewer {
 			StringBuilder sb = new StringBuilder();
 			ComputeXPathForNode(root,sb);
 			// Drops the trailing predicate so the list path matches every repetition, not just
-			// one: "/list/item[2]" or "/list/item[${v}]" becomes "/list/item". The scan never
+			// one: "/list/item[2]" or "/list/item[$v]" becomes "/list/item". The scan never
 			// tests index 0, which holds the leading '/'.
 			if(sb[sb.Length-1] == ']') {
 				int i;
@@ -756,7 +756,7 @@ namespace XmlViewer {
 					ns.Append("xmlns:" + nsentry.Value + "=");
 				else
 					ns.Append("xmlns=" + nsentry.Value);
-				ns.Append(nsentry.Key.ToString());
+				ns.Append(nsentry.Key + " ");
 			}
 			writer.WriteAttributeString("xpathContext", ns.ToString());
 			writer.WriteStartElement("w", "tbl", "http://schemas.microsoft.com/office/word/2003/wordml");
@@ -791,8 +791,8 @@ namespace XmlViewer {
 			writer.WriteStartElement("ns0", "ListRow", "http://tempuri.org/ListSchema.xsd");
 			writer.WriteStartElement("w", "tr", "http://schemas.microsoft.com/office/word/2003/wordml");
 			string rootvar = rootdat.Variable;
-			// While the row cells are written, the list element's step reads "[${row1}]", so each
-			// cell path looks like "/list/item[${row1}]/title/text()". The user's own variable is
+			// While the row cells are written, the list element's step reads "[$row1]", so each
+			// cell path looks like "/list/item[$row1]/title/text()". The user's own variable is
 			// put back afterwards.
 			rootdat.Variable = "row1";
 			foreach(TreeNode anode in nodes) {

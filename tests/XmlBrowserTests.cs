@@ -17,13 +17,17 @@ public class XmlBrowserTests {
 		return browser;
 	}
 
-	// The WordML of CreateTable for the first element named element under the query's first
-	// result, with every leaf under it checked.
-	internal static string Table(XmlBrowser browser, string element, string listID) {
-		TreeNode row = browser.XmlView.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == element);
+	// The first repeated element in the second child of the query's first result, with the
+	// leaves under it checked; variable, when given, is assigned to that second child as the
+	// viewer's Assign Variable... does.
+	internal static TreeNode Row(XmlBrowser browser, string variable) {
+		TreeNode parent = browser.XmlView.Nodes[0].Nodes[1];
+		if(variable != null)
+			parent.Tag.GetType().GetField("Variable").SetValue(parent.Tag, variable);
+		TreeNode row = parent.Nodes.Cast<TreeNode>().First(n => n.Tag != null);
 		foreach(TreeNode child in row.Nodes)
-			child.Checked = child.Nodes.Count == 0 || (child.Nodes[0].Checked = true);
-		return browser.CreateTable(row, listID);
+			(child.Nodes.Count == 0 ? child : child.Nodes[0]).Checked = true;
+		return row;
 	}
 
 	[Fact]
@@ -35,28 +39,28 @@ public class XmlBrowserTests {
 
 	[Fact]
 	public void ExecuteExpressionShowsSelectedNodesWithAttributesTextAndInstructions() {
-		TreeNodeCollection nodes = Browse("books.xml", "/default:books/default:book[p:price > 8]").XmlView.Nodes;
-		Assert.Equal(2, nodes.Count);
+		TreeNodeCollection nodes = Browse("books.xml", "//default:book[p:price > 8]").XmlView.Nodes;
+		Assert.Equal(new[] { "default:book", "default:book", "default:book" }, nodes.Cast<TreeNode>().Select(n => n.Text));
 		Assert.Equal(new[] { "id=2", "default:title", "p:price" }, nodes[1].Nodes.Cast<TreeNode>().Select(n => n.Text));
 		Assert.Equal("Persuasion", nodes[1].Nodes[1].Nodes[0].Text);
-		Assert.Equal("<?note third book on order?>", Browse("books.xml", "/default:books").XmlView.Nodes[0].Nodes[2].Text);
+		Assert.Equal("<?note on order?>", Browse("books.xml", "/default:books/default:shelf[2]").XmlView.Nodes[0].Nodes[0].Text);
 	}
 
 	[Theory]
-	[InlineData("books.xml", "default:book", "/default:books/default:book", "xmlns:default=urn:books", "xmlns:p=urn:price")]
-	[InlineData("plain.xml", "item", "/list/item", null, null)]
-	public void CreateTableBindsCheckedNodesOfRowOne(string file, string element, string listPath, string ns1, string ns2) {
+	[InlineData("books.xml", "/default:books/default:shelf[2]/default:book", "xmlns:default=urn:books xmlns:p=urn:price", 3)]
+	[InlineData("plain.xml", "/list/group[2]/item", "", 2)]
+	public void CreateTableBindsCheckedNodesOfRowOne(string file, string listPath, string namespaces, int cells) {
+		XmlBrowser browser = Browse(file, "/*");
 		XmlDocument table = new XmlDocument();
-		table.LoadXml(Table(Browse(file, "/*"), element, "list1"));
+		table.LoadXml(browser.CreateTable(Row(browser, null), "list1"));
 		XmlNamespaceManager m = new XmlNamespaceManager(table.NameTable);
 		m.AddNamespace("ls", "http://tempuri.org/ListSchema.xsd");
 		XmlElement list = (XmlElement)table.SelectSingleNode("//ls:List[@documentID='list1']", m);
 		Assert.Equal(listPath, list.GetAttribute("xpath"));
-		string[] context = list.GetAttribute("xpathContext").Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
-		Assert.Equal(new[] { ns1, ns2 }.Where(n => n != null).OrderBy(n => n), context.OrderBy(n => n));
-		XmlNodeList items = list.SelectNodes(".//ls:ListRow//ls:ListItem", m);
+		Assert.Equal(namespaces.Split(' ').OrderBy(n => n), list.GetAttribute("xpathContext").Split(' ').Where(n => n != "").OrderBy(n => n).DefaultIfEmpty(""));
 		Assert.Equal(1, list.SelectNodes(".//ls:ListRow", m).Count);
-		Assert.Equal(file == "books.xml" ? 3 : 2, items.Count);
+		XmlNodeList items = list.SelectNodes(".//ls:ListRow//ls:ListItem", m);
+		Assert.Equal(cells, items.Count);
 		foreach(XmlElement item in items) {
 			Assert.StartsWith(listPath + "[$row1]/", item.GetAttribute("xpath"));
 			XPathExpression.Compile("string(" + item.GetAttribute("xpath") + ")");

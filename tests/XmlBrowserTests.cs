@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Windows.Forms;
 using System.Xml;
 using System.Xml.XPath;
@@ -28,6 +30,12 @@ public class XmlBrowserTests {
 		foreach(TreeNode child in row.Nodes)
 			(child.Nodes.Count == 0 ? child : child.Nodes[0]).Checked = true;
 		return row;
+	}
+
+	// Selects node and clicks the named item of its context menu, as a person does.
+	static void Click(XmlBrowser browser, TreeNode node, string menuItem) {
+		browser.XmlView.SelectedNode = node;
+		((MenuItem)typeof(XmlBrowser).GetField(menuItem, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(browser)).PerformClick();
 	}
 
 	[Fact]
@@ -65,5 +73,38 @@ public class XmlBrowserTests {
 			Assert.StartsWith(listPath + "[$row1]/", item.GetAttribute("xpath"));
 			XPathExpression.Compile("string(" + item.GetAttribute("xpath") + ")");
 		}
+	}
+
+	[Fact]
+	public void AcceptingASuggestedVariableNameThatIsTakenAsksAgain() {
+		XmlBrowser browser = Browse("books.xml", "/*");
+		TreeNode shelf = browser.XmlView.Nodes[0].Nodes[0], book = shelf.Nodes[0];
+		// Each time the dialog shows: a name to type and OK, "" for OK on the suggestion, null for Cancel.
+		Queue<string> answers = new Queue<string>(new[] { "book", "", null });
+		Timer timer = new Timer();
+		timer.Tick += delegate {
+			foreach(VariableNameDialog dialog in Application.OpenForms.OfType<VariableNameDialog>().Where(d => d.Visible).ToList()) {
+				string answer = answers.Dequeue();
+				if(!string.IsNullOrEmpty(answer))
+					dialog.VariableName.Text = answer;
+				dialog.DialogResult = answer == null ? DialogResult.Cancel : DialogResult.OK;
+			}
+		};
+		timer.Start();
+		Click(browser, shelf, "assignMenuItem");
+		Click(browser, book, "assignMenuItem");
+		timer.Stop();
+		Assert.Empty(answers);
+		Assert.Null(book.Tag.GetType().GetField("Variable").GetValue(book.Tag));
+	}
+
+	[Fact]
+	public void SelectedSubtreeWithAnInstructionMakesATableOfItsElements() {
+		XmlBrowser browser = Browse("books.xml", "/*");
+		TreeNode shelf = browser.XmlView.Nodes[0].Nodes[1];
+		Click(browser, shelf, "selectMenuItem");
+		XmlDocument table = new XmlDocument();
+		table.LoadXml(browser.CreateTable(shelf, "list1"));
+		Assert.Equal(3, table.GetElementsByTagName("ListItem", "http://tempuri.org/ListSchema.xsd").Count);
 	}
 }

@@ -37,7 +37,7 @@ namespace WordXmlInsert
 
             if (size < 65536)
             {
-                width = size;
+                width = Math.Max(size, 1);
                 height = 1;
             }
             else
@@ -82,7 +82,7 @@ namespace WordXmlInsert
             Color c = Color.FromArgb(entries[0].G, entries[0].B, entries[1].G, entries[1].B);
             int sl = c.ToArgb();
             char[] cha = new char[sl];
-            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
+            BitmapData data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format1bppIndexed);
             Marshal.Copy(data.Scan0, cha, 0, sl);
             bitmap.UnlockBits(data);
             bitmap.Dispose();

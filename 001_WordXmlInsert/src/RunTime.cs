@@ -243,10 +243,10 @@ namespace WordXmlInsert
                     rowIter++;
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                MessageBox.Show(ex.ToString());
-                return;
+                // The public InsertXml shows the error and leaves the document's list as it was.
+                throw;
             }
         }
 

@@ -344,6 +344,8 @@ namespace XmlViewer {
 			return prefix_1;
 		}
 		private void CreateNsHash(XmlDocument document) {
+			nsHash.Clear();
+			prefixHash.Clear();
 			XmlNamespaceManager resolver = new XmlNamespaceManager(document.NameTable);
 			// Only element names are scanned, so a namespace used only by attributes gets no
 			// prefix.
@@ -440,7 +442,10 @@ namespace XmlViewer {
 					tnew.Tag = nodedat;
 					break;
 				case XPathNodeType.Attribute:
-					text = string.Format("{0}={1}", nav.Name, nav.Value);
+					string attrname = nav.Name;
+					if(nav.NamespaceURI != "" && nsHash.Contains(nav.NamespaceURI))
+						attrname = nsHash[nav.NamespaceURI] + ":" + nav.LocalName;
+					text = string.Format("{0}={1}", attrname, nav.Value);
 					children.Add(tnew = new TreeNode(text, 0, 0));
 					tnew.Tag = new NodeData(nav.NodeType);
 					break;
@@ -661,7 +666,7 @@ namespace XmlViewer {
 			do {
 				result = dlg.ShowDialog();
 			name = dlg.VariableName.Text;
-			} while((result == DialogResult.OK) && (name != suggested && variableExists.Contains(name)));
+			} while((result == DialogResult.OK) && variableExists.Contains(name));
 			if(result == DialogResult.OK) {
 				NodeData dat = (NodeData)XmlView.SelectedNode.Tag;
 				if(dat.Variable != null)
@@ -762,7 +767,7 @@ namespace XmlViewer {
 			writer.WriteStartElement("w", "tbl", "http://schemas.microsoft.com/office/word/2003/wordml");
 			ArrayList nodes = new ArrayList();
 			// Header cells come from the checked nodes. A text node is labelled by its parent's
-			// name, with any prefix cut off after the last ':'.
+			// name and an attribute by its name, with any prefix cut off after the last ':'.
 			AddFirstLevelChecked(root.FirstNode, nodes);
 			writer.WriteStartElement("w", "tr", "http://schemas.microsoft.com/office/word/2003/wordml");
 			foreach(TreeNode anode in nodes) {
@@ -774,6 +779,8 @@ namespace XmlViewer {
 				}
 				else
 					text = anode.Text;
+				if(nodedat.NodeType == XPathNodeType.Attribute)
+					text = text.Substring(0, text.IndexOf('='));
 
 				int p = text.LastIndexOf(':');
 				if(p!=-1)
@@ -804,6 +811,8 @@ namespace XmlViewer {
 				}
 				else	
 					text = anode.Text;
+				if(nodedat.NodeType == XPathNodeType.Attribute)
+					text = text.Substring(0, text.IndexOf('='));
 
 				int p = text.LastIndexOf(':');
 				if(p!=-1)
@@ -837,10 +846,11 @@ namespace XmlViewer {
 		}
 		/// <summary>
 		/// Collects, in document order, the topmost checked nodes among node, its following
-		/// siblings and their descendants. The children of a checked node are not visited.
+		/// siblings and their descendants. The children of a checked node are not visited, and
+		/// comments and processing instructions, which have no Tag, are not collected.
 		/// </summary>
 		private void AddFirstLevelChecked(TreeNode node, ArrayList resultList) {
-			if(node.Checked)
+			if(node.Checked && node.Tag != null)
 				resultList.Add(node);
 			else if(node.FirstNode != null)
 				AddFirstLevelChecked(node.FirstNode, resultList);

@@ -68,9 +68,9 @@ namespace WordXmlInsert
             return output.ToArray();
         }
 
-        static private string DecompressString(byte[] s)
+        static private string DecompressString(byte[] bytes)
         {
-            MemoryStream input = new MemoryStream(s);
+            MemoryStream input = new MemoryStream(bytes);
             Bitmap bitmap = new Bitmap(input);
 
             int width = bitmap.Width;
@@ -79,15 +79,15 @@ namespace WordXmlInsert
             Color[] entries = bitmap.Palette.Entries;
             // Rebuilds the length from the same four palette channels, in the same order as
             // CompressString wrote them.
-            Color c = Color.FromArgb(entries[0].G, entries[0].B, entries[1].G, entries[1].B);
-            int sl = c.ToArgb();
-            char[] cha = new char[sl];
+            Color stringLength = Color.FromArgb(entries[0].G, entries[0].B, entries[1].G, entries[1].B);
+            int length = stringLength.ToArgb();
+            char[] chars = new char[length];
             BitmapData data = bitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format1bppIndexed);
-            Marshal.Copy(data.Scan0, cha, 0, sl);
+            Marshal.Copy(data.Scan0, chars, 0, length);
             bitmap.UnlockBits(data);
             bitmap.Dispose();
 
-            return new string(cha);
+            return new string(chars);
         }
     }
 }

@@ -34,18 +34,18 @@ namespace WordXmlInsert
             XsltArgumentList variables = new XsltArgumentList();
             if (contextText != null)
             {
-                string[] vari = contextText.Split(" \t".ToCharArray());
-                foreach (string variable in vari)
+                string[] pairs = contextText.Split(" \t".ToCharArray());
+                foreach (string variable in pairs)
                 {
                     int eq = variable.IndexOf('=');
                     if (eq == -1) throw new ArgumentException("Context should be a list of name-value pairs, for example \"var1=1 var2=London\".", "context");
-                    string var = variable.Substring(0, eq);
+                    string name = variable.Substring(0, eq);
                     string valueString = variable.Substring(eq + 1);
                     double value;
                     if (double.TryParse(valueString, NumberStyles.Any, CultureInfo.InvariantCulture, out value))
-                        variables.AddParam(var, "", value);
+                        variables.AddParam(name, "", value);
                     else
-                        variables.AddParam(var, "", valueString);
+                        variables.AddParam(name, "", valueString);
                 }
             }
             return variables;
@@ -83,10 +83,10 @@ namespace WordXmlInsert
                 {
                     // Each token has the form "xmlns:prefix=uri"; the "xmlns:" part is removed to
                     // get the prefix.
-                    string[] contextdef = xpathContext.Split(" \t".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
-                    foreach (string se in contextdef)
+                    string[] declarations = xpathContext.Split(" \t".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                    foreach (string declaration in declarations)
                     {
-                        string[] def = se.Split("=".ToCharArray());
+                        string[] def = declaration.Split("=".ToCharArray());
                         def[0] = def[0].Substring("xmlns:".Length);
                         dataContext.AddNamespace(def[0], def[1]);
                     }
@@ -172,7 +172,7 @@ namespace WordXmlInsert
                 string separatorAfterLast = null;
                 string separatorAfterPenultimate = null;
                 bool separators = false;
-                System.Collections.ArrayList listRows = FlSelectNodes(listNode, ".//ls:ListRow", docManager);
+                System.Collections.ArrayList listRows = SelectFirstLevelNodes(listNode, ".//ls:ListRow", docManager);
                 string rowName = "row" + level;
                 foreach (XmlNode row in listRows)
                 {
@@ -189,7 +189,7 @@ namespace WordXmlInsert
                     }
                     if (separators)
                     {
-                        XmlNode node = FlSelectSingleNode(row, ".//ls:SeparatorAfter//text()", docManager);
+                        XmlNode node = SelectFirstLevelSingleNode(row, ".//ls:SeparatorAfter//text()", docManager);
                         string value;
                         // The last row gets separatorAfterLast and the second-to-last gets
                         // separatorAfterPenultimate. A single row counts as the last. A missing
@@ -206,7 +206,7 @@ namespace WordXmlInsert
                             node.Value = "";
                     }
 
-                    foreach (XmlNode item in FlSelectNodes(row, ".//ls:ListItem", docManager))
+                    foreach (XmlNode item in SelectFirstLevelNodes(row, ".//ls:ListItem", docManager))
                     {
                         if (GetAttribute(item, "xpath") != null)
                         {
@@ -220,10 +220,10 @@ namespace WordXmlInsert
                             string valueToInsert;
                             // An empty result is written as the literal text "<null>".
                             if (str.Length != 0)
-                                valueToInsert = str.ToString();
+                                valueToInsert = str;
                             else
                                 valueToInsert = "<null>";
-                            System.Collections.ArrayList texts = FlSelectNodes(item, ".//text()", docManager);
+                            System.Collections.ArrayList texts = SelectFirstLevelNodes(item, ".//text()", docManager);
                             bool first = true;
                             // Only the first text node is kept and takes the value; the others are
                             // removed, so the item's formatting is kept from its first run.
@@ -257,12 +257,11 @@ namespace WordXmlInsert
         /// </summary>
         private static void ResizeList(XmlElement listElement, int count, XmlNamespaceManager manager)
         {
-            System.Collections.ArrayList rows = FlSelectNodes(listElement, ".//ls:ListRow", manager);
+            System.Collections.ArrayList rows = SelectFirstLevelNodes(listElement, ".//ls:ListRow", manager);
             if (count == rows.Count) return;
 
             if (count == 0)
             {
-                XmlNode insertionPoint = ((XmlNode)rows[0]).ParentNode;
                 bool first = true;
 
                 // The single remaining row becomes the template saved in savedContent, and
@@ -296,8 +295,7 @@ namespace WordXmlInsert
                 // template row, which counts as row 1. For count 1 nothing is cloned.
                 if (rows.Count == 0)
                 {
-                    XmlElement skeletonElement = listElement;
-                    string skeletonXml = GetMultiAttributeValue(skeletonElement, "savedContent");
+                    string skeletonXml = GetMultiAttributeValue(listElement, "savedContent");
                     listElement.InnerXml = skeletonXml;
                     if (count != 1)
                         skeleton = listElement.SelectSingleNode(".//ls:ListRow", manager);
@@ -429,7 +427,7 @@ namespace WordXmlInsert
         /// a List this skips rows of nested Lists; from a ListRow it skips items of nested rows. An
         /// empty result is a shared static list that callers must not change.
         /// </summary>
-        private static System.Collections.ArrayList FlSelectNodes(XmlNode rootNode, string expression, XmlNamespaceManager manager)
+        private static System.Collections.ArrayList SelectFirstLevelNodes(XmlNode rootNode, string expression, XmlNamespaceManager manager)
         {
             XmlNodeList resultList = rootNode.SelectNodes(expression, manager);
             if (resultList.Count == 0) return emptyList;
@@ -446,11 +444,10 @@ namespace WordXmlInsert
             return filteredResults;
         }
 
-        private static System.Xml.XmlNode FlSelectSingleNode(XmlNode rootNode, string expression, XmlNamespaceManager manager)
+        private static System.Xml.XmlNode SelectFirstLevelSingleNode(XmlNode rootNode, string expression, XmlNamespaceManager manager)
         {
             XmlNodeList resultList = rootNode.SelectNodes(expression, manager);
             if (resultList.Count == 0) return null;
-            System.Collections.ArrayList filteredResults = new System.Collections.ArrayList(resultList.Count);
             foreach (XmlNode candidateNode in resultList)
             {
                 XmlNode parent = candidateNode.ParentNode;

@@ -38,8 +38,7 @@ namespace WordXmlInsert
 
         public override string LookupNamespace(string prefix)
         {
-            string ns = base.LookupNamespace(base.NameTable.Get(prefix));
-            return ns;
+            return base.LookupNamespace(base.NameTable.Get(prefix));
         }
 
         public override IXsltContextFunction ResolveFunction(string prefix, string name, XPathResultType[] ArgTypes)
@@ -53,9 +52,7 @@ namespace WordXmlInsert
         /// </summary>
         public override IXsltContextVariable ResolveVariable(string prefix, string name)
         {
-            XPathExtensionVariable xpathvar;
-            xpathvar = new XPathExtensionVariable(name);
-            return xpathvar;
+            return new XPathExtensionVariable(name);
         }
 
         public override int CompareDocument(string baseUri, string nextbaseUri)

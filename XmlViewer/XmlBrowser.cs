@@ -330,18 +330,18 @@ namespace XmlViewer {
 		/// key plus a counter: "item", "item1", "item2". CreateNsHash calls this for every
 		/// namespaced element, so the counter advances per element, not per new namespace.
 		/// </summary>
-		private string getPrefix(IDictionary hash, string prefix) {
-			string prefix_1;
-			if(hash.Contains(prefix)) {
-				int index = (int)hash[prefix];
+		private string GetNumberedName(IDictionary hash, string name) {
+			string numberedName;
+			if(hash.Contains(name)) {
+				int index = (int)hash[name];
 				index++;
-				hash[prefix] = index;
-				prefix_1 = prefix + index;
+				hash[name] = index;
+				numberedName = name + index;
 			} else {
-				hash.Add(prefix, 0);
-				prefix_1 = prefix;
+				hash.Add(name, 0);
+				numberedName = name;
 			}
-			return prefix_1;
+			return numberedName;
 		}
 		private void CreateNsHash(XmlDocument document) {
 			nsHash.Clear();
@@ -353,9 +353,9 @@ namespace XmlViewer {
 			string nsPrefix;
 			foreach (XmlNode node in nl) {
 				if((node.Prefix == null) || (node.Prefix == ""))
-					nsPrefix = getPrefix(prefixHash, "default");
+					nsPrefix = GetNumberedName(prefixHash, "default");
 				else
-					nsPrefix = getPrefix(prefixHash, node.Prefix);
+					nsPrefix = GetNumberedName(prefixHash, node.Prefix);
 
 				if(!nsHash.ContainsKey(node.NamespaceURI))
 					nsHash.Add(node.NamespaceURI, nsPrefix);
@@ -430,15 +430,15 @@ namespace XmlViewer {
 					// adds 2 to either.
 					int imageindex = nodedat.IsMultiple?2:1;
 
-					string namespac;
+					string qualifiedName;
 					if(nav.NamespaceURI != null && nav.NamespaceURI != "") {
 						string prefix = (string)nsHash[nav.NamespaceURI];
-						namespac = prefix + ":" + nav.LocalName;
+						qualifiedName = prefix + ":" + nav.LocalName;
 					}
 					else
-						namespac = nav.LocalName;
+						qualifiedName = nav.LocalName;
 
-					children.Add(tnew = new TreeNode(namespac, imageindex, imageindex));
+					children.Add(tnew = new TreeNode(qualifiedName, imageindex, imageindex));
 					tnew.Tag = nodedat;
 					break;
 				case XPathNodeType.Attribute:
@@ -456,7 +456,7 @@ namespace XmlViewer {
 					if(text.Length > 128)
 						text = text.Substring(0, 128) + "...";
 					children.Add(tnew = new TreeNode(text, 5, 5));
-					tnew.Tag = new NodeData(nav.NodeType);;
+					tnew.Tag = new NodeData(nav.NodeType);
 					break;
 				// Comments and processing instructions get no Tag, so selection, the context menu
 				// and path building ignore them.
@@ -483,7 +483,7 @@ namespace XmlViewer {
 		/// document root. A variable replaces the position: "/list/item[$v]" instead of
 		/// "/list/item[2]".
 		/// </summary>
-		private	string ComputeXPathForNode(TreeNode node, StringBuilder str) {
+		private string ComputeXPathForNode(TreeNode node, StringBuilder str) {
 			NodeData dat = (NodeData)node.Tag;
 
 			if(str == null)
@@ -517,7 +517,7 @@ namespace XmlViewer {
 
 			return str.ToString();
 		}
-		private	string ComputeXPathForNode(XPathNavigator nav, StringBuilder str) {
+		private string ComputeXPathForNode(XPathNavigator nav, StringBuilder str) {
 			string nodename;
 			int index = 1;
 			if(str == null) {
@@ -531,10 +531,8 @@ namespace XmlViewer {
 					prefix = (string)nsHash[nav.NamespaceURI];
 					nodename = prefix + ":" + localName;
 				}
-				else {
-					prefix = "";
+				else
 					nodename = localName;
-				}
 				if(nav.NodeType == XPathNodeType.Element) {
 					XPathNavigator nav1 = nav.Clone();
 					while(nav1.MoveToPrevious()) {
@@ -659,7 +657,7 @@ namespace XmlViewer {
 				suggested = suggested.Substring(pos+1);
 			// variableHash only numbers the suggestions; variableExists holds the names actually
 			// in use.
-			suggested = getPrefix(variableHash, suggested);
+			suggested = GetNumberedName(variableHash, suggested);
 			dlg.VariableName.Text = suggested;
 			DialogResult result;
 			string name;
@@ -774,8 +772,7 @@ namespace XmlViewer {
 				NodeData nodedat = (NodeData)anode.Tag;
 				string text;
 				if(nodedat.NodeType == XPathNodeType.Text) {
-					TreeNode tparent = anode.Parent;
-					text = tparent.Text;
+					text = anode.Parent.Text;
 				}
 				else
 					text = anode.Text;
@@ -806,8 +803,7 @@ namespace XmlViewer {
 				NodeData nodedat = (NodeData)anode.Tag;
 				string text;
 				if(nodedat.NodeType == XPathNodeType.Text) {
-					TreeNode tparent = anode.Parent;
-					text = tparent.Text;
+					text = anode.Parent.Text;
 				}
 				else	
 					text = anode.Text;
